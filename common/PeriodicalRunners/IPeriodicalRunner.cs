@@ -1,0 +1,7 @@
+namespace Lantevan.Lss.Common.PeriodicalRunners
+{
+	public interface IPeriodicalRunner
+	{
+		void DoWork();
+	}
+}
