@@ -32,8 +32,8 @@ namespace Lantevan.Lss.Integrity.Interop.Tests
 		{
 			var data = Encoding.UTF8.GetBytes("проверка imito");
 			Assert.Equal(ImitoProvider.CalculateImito(data.Take(10).ToArray()), ImitoProvider.CalculateImito(data, 10));
-			Assert.Equal(ImitoProvider.CalculateImito(data), ImitoProvider.CalculateImito("проверка imito"));
 			var before = ImitoProvider.CalculateImito(data);
+			Assert.Equal(before, ImitoProvider.CalculateImito("проверка imito"));
 			data[3] ^= 1;
 			Assert.NotEqual(before, ImitoProvider.CalculateImito(data));
 		}
