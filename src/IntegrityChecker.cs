@@ -30,19 +30,19 @@ namespace Lantevan.Lss.Integrity.Interop
 
 		private readonly string macFilePath;
 
-		private readonly string sourceDiretoryPath;
+		private readonly string sourceDirectoryPath;
 
 		private PeriodicalRunner periodicalRunner;
 
-		public IntegrityChecker(string sourceDiretoryPath, TimeSpan checkPeriod)
+		public IntegrityChecker(string sourceDirectoryPath, TimeSpan checkPeriod)
 		{
-			if (sourceDiretoryPath.IsNullOrWhiteSpace())
+			if (sourceDirectoryPath.IsNullOrWhiteSpace())
 			{
 				throw new ArgumentNullException();
 			}
 
-			this.macFilePath = Path.Combine(sourceDiretoryPath, MacFileName);
-			this.sourceDiretoryPath = sourceDiretoryPath;
+			this.macFilePath = Path.Combine(sourceDirectoryPath, MacFileName);
+			this.sourceDirectoryPath = sourceDirectoryPath;
 			this.checkPeriod = checkPeriod;
 		}
 
@@ -149,7 +149,7 @@ namespace Lantevan.Lss.Integrity.Interop
 				// Each line must be "name checksum" with a single space; a name containing a space
 				// breaks the split.
 				var filenameAndMac = fileLine.Split(' ');
-				var filePath = Path.Combine(this.sourceDiretoryPath, filenameAndMac[0]);
+				var filePath = Path.Combine(this.sourceDirectoryPath, filenameAndMac[0]);
 				if (!MacEquals(File.ReadAllBytes(filePath), filenameAndMac[1]))
 				{
 					throw new IntegrityCheckException(string.Format("Для файла {0} проверка КЦ не прошла", fileLine));
