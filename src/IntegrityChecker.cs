@@ -56,7 +56,7 @@ namespace Lantevan.Lss.Integrity.Interop
 			{
 				var macFileLines = this.GetMacFileContent();
 
-				string crgLine = this.GetCrgFile(macFileLines);
+				string crgLine = this.GetCrgLine(macFileLines);
 
 				// The self-record must be removed first: the manifest checksum covers only the
 				// other lines, and CheckAllFiles must not check the manifest against itself.
@@ -157,7 +157,7 @@ namespace Lantevan.Lss.Integrity.Interop
 			}
 		}
 
-		private string GetCrgFile(IEnumerable<string> fileLines)
+		private string GetCrgLine(IEnumerable<string> fileLines)
 		{
 			var fileName = Path.GetFileName(this.macFilePath);
 			// The first line containing the manifest's file name is treated as its self-record,
